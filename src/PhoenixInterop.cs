@@ -270,4 +270,12 @@ namespace com.evroto
         PhoenixResponse send(string CommandGroup, string Command, Dictionary<string, string> Parameters);
         PhoenixResponse send(PhoenixRequest req);    
     }
+    /// <summary>
+    /// Phoenix -> Event source interface definition
+    /// </summary>
+    [Guid("b7f3c2a1-9e4d-4f6a-8c35-2d1e0f7a6b94")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface PhoenixEvents
+    {
+    }
 }
