@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
-using com.evroto;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -38,12 +35,7 @@ namespace com.evroto.Tests
         [Fact]
         public void ClosedPortGivesErrorResponseNotThrow()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-
-            var api = new Phoenix("u", "k", "http://127.0.0.1:" + port + "/api");
+            var api = new Phoenix("u", "k", "http://127.0.0.1:" + Stand.FreePort() + "/api");
             PhoenixResponse rsp = api.send("g", "c", new Dictionary<string, string>());
 
             Assert.Equal(0, rsp.exitCode);

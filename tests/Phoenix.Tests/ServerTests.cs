@@ -1,0 +1,96 @@
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using com.evroto.stubs;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace com.evroto.Tests
+{
+    /// <summary>The stand-in server (stubs/PhoenixServer), started once on a free loopback port.</summary>
+    public static class Stand
+    {
+        public const string UserId = "stand.user";
+        public const string ApiKey = "Stand-Key-1";
+        public static readonly int Port = FreePort();
+        public static readonly string Url = "http://127.0.0.1:" + Port + "/api";
+
+        static Stand()
+        {
+            var server = new PhoenixServer(Port, UserId, ApiKey);
+            new Thread(server.Run) { IsBackground = true }.Start();
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+
+    public class ServerTests
+    {
+        [Fact]
+        public void SendCommandParsesReply()
+        {
+            var prms = new Dictionary<string, string> { { "a", "1" }, { "b", "it's \"x\" é" } };
+            PhoenixResponse rsp = new Phoenix(Stand.UserId, Stand.ApiKey, Stand.Url).send("grp", "cmd", prms);
+
+            Assert.Equal(0, rsp.exitCode);
+            Assert.Equal(prms, rsp.response);
+            Assert.Equal("grp", rsp.request.cgrp);
+            Assert.Equal("cmd", rsp.request.cmnd);
+            Assert.Equal(prms, JObject.Parse(rsp.RawJSON)["response"].ToObject<Dictionary<string, string>>());
+        }
+
+        [Fact]
+        public void SendRequestCarriesUserFields()
+        {
+            var req = new PhoenixRequest { cgrp = "g", cmnd = "c", uid = "ann", upw = "pw", wgrp = "staff", uip = "127.0.0.1", uag = "agent" };
+            PhoenixResponse rsp = new Phoenix(Stand.UserId, Stand.ApiKey, Stand.Url).send(req);
+
+            Assert.Equal(0, rsp.exitCode);
+            Assert.Equal(new[] { "ann", "pw", "staff", "127.0.0.1", "agent" },
+                         new[] { rsp.request.uid, rsp.request.upw, rsp.request.wgrp, rsp.request.uip, rsp.request.uag });
+        }
+
+        [Fact]
+        public void WrongKeyGivesErrorResponseAndKeyCaseIsIgnored()
+        {
+            PhoenixResponse rsp = new Phoenix(Stand.UserId, "wrong", Stand.Url).send("g", "c", new Dictionary<string, string>());
+            Assert.Equal(0, rsp.exitCode);
+            Assert.StartsWith("Phoenix.NET Lib Error:", rsp.response["error"]);
+            Assert.Null(rsp.RawJSON);
+
+            rsp = new Phoenix(Stand.UserId, Stand.ApiKey.ToLower(), Stand.Url).send("g", "c", new Dictionary<string, string> { { "k", "v" } });
+            Assert.Equal("v", rsp.response["k"]);
+        }
+
+        [Fact]
+        public void AccountAndServerSetLaterAreUsed()
+        {
+            var api = new Phoenix();
+            api.userId = Stand.UserId;
+            api.apiKey = Stand.ApiKey;
+            api.serverUrl = Stand.Url;
+
+            PhoenixResponse rsp = api.send("g", "c", new Dictionary<string, string> { { "k", "v" } });
+            Assert.Equal("v", rsp.response["k"]);
+        }
+
+        [Fact]
+        public void GivenProxyIsUsed()
+        {
+            var api = new Phoenix(Stand.UserId, Stand.ApiKey, "http://phoenix.example/api",
+                                  new WebProxy("http://127.0.0.1:" + Stand.Port + "/"));
+
+            PhoenixResponse rsp = api.send("g", "c", new Dictionary<string, string> { { "k", "v" } });
+            Assert.Equal(0, rsp.exitCode);
+            Assert.Equal("v", rsp.response["k"]);
+        }
+    }
+}
