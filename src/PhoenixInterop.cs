@@ -66,7 +66,7 @@ namespace com.evroto
         {
             WebProxy proxy = new WebProxy();
             
-            proxy.Address            = new Uri("http://10.238.10.64:80/");
+            proxy.Address            = new Uri(Environment.GetEnvironmentVariable("PHOENIX_PROXY") ?? "http://10.238.10.64:80/");
             proxy.BypassProxyOnLocal = true;            
             proxy.Credentials        = new System.Net.NetworkCredential("PROXY_USER", "PROXY_PASSWORD", "PROXY_DOMAIN");
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -91,6 +92,26 @@ namespace com.evroto.Tests
             PhoenixResponse rsp = api.send("g", "c", new Dictionary<string, string> { { "k", "v" } });
             Assert.Equal(0, rsp.exitCode);
             Assert.Equal("v", rsp.response["k"]);
+        }
+
+        [Fact]
+        public void DefaultProxyTakesAddressFromSetting()
+        {
+            string saved = Environment.GetEnvironmentVariable("PHOENIX_PROXY");
+            try
+            {
+                Environment.SetEnvironmentVariable("PHOENIX_PROXY", "http://127.0.0.1:" + Stand.Port + "/");
+                var api = new Phoenix(Stand.UserId, Stand.ApiKey, "http://phoenix.example/api");
+                api.useDefaultProxy();
+
+                PhoenixResponse rsp = api.send("g", "c", new Dictionary<string, string> { { "k", "v" } });
+                Assert.Equal(0, rsp.exitCode);
+                Assert.Equal("v", rsp.response["k"]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PHOENIX_PROXY", saved);
+            }
         }
     }
 }
