@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 using com.evroto.stubs;
 using Newtonsoft.Json.Linq;
@@ -92,6 +93,18 @@ namespace com.evroto.Tests
             PhoenixResponse rsp = api.send("g", "c", new Dictionary<string, string> { { "k", "v" } });
             Assert.Equal(0, rsp.exitCode);
             Assert.Equal("v", rsp.response["k"]);
+        }
+
+        [Fact]
+        public void ComFaceSendsThroughInterfaceAndNamesEventSource()
+        {
+            PhoenixInterface api = new Phoenix(Stand.UserId, Stand.ApiKey, Stand.Url);
+            Assert.Equal("v", api.send("g", "c", new Dictionary<string, string> { { "k", "v" } }).response["k"]);
+
+            var source = (ComSourceInterfacesAttribute)Attribute.GetCustomAttribute(typeof(Phoenix), typeof(ComSourceInterfacesAttribute));
+            Assert.Equal(typeof(PhoenixEvents).FullName, source.Value);
+            Assert.Equal(ComInterfaceType.InterfaceIsIDispatch,
+                         ((InterfaceTypeAttribute)Attribute.GetCustomAttribute(typeof(PhoenixEvents), typeof(InterfaceTypeAttribute))).Value);
         }
 
         [Fact]
