@@ -119,6 +119,7 @@ namespace com.evroto
             }
             catch (Exception ex)
             {
+                (ex as WebException)?.Response?.Close();                        //release an error response's connection
                 // Any failure, including an HTTP error status, is returned as the exception's
                 // message text instead of being thrown. Callers get a plain string either way.
                 response = ex.Message;

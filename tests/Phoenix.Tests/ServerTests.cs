@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -68,8 +70,20 @@ namespace com.evroto.Tests
             Assert.StartsWith("Phoenix.NET Lib Error:", rsp.response["error"]);
             Assert.Null(rsp.RawJSON);
 
+            // Error replies must release their connections, else each send holds one more.
+            int before = ClientConnections();
+            for (int i = 0; i < 10; i++)
+                new Phoenix(Stand.UserId, "wrong", Stand.Url).send("g", "c", new Dictionary<string, string>());
+            Assert.True(ClientConnections() - before < 10);
+
             rsp = new Phoenix(Stand.UserId, Stand.ApiKey.ToLower(), Stand.Url).send("g", "c", new Dictionary<string, string> { { "k", "v" } });
             Assert.Equal("v", rsp.response["k"]);
+        }
+
+        private static int ClientConnections()
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                                     .Count(c => c.RemoteEndPoint.Port == Stand.Port && c.State == TcpState.Established);
         }
 
         [Fact]
