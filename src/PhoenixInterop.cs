@@ -16,13 +16,13 @@ namespace com.evroto
     [ComSourceInterfaces(typeof(PhoenixEvents))]
     public class Phoenix : PhoenixInterface
     {
-        private phoenix lorrivia;
+        private phoenix client;
 
         public Phoenix(string userId, string apiKey, string serverUrl, IWebProxy proxy = null)
         {
             // The inner object starts with its own defaults. Every setting is then replaced
             // through the properties below, so it has to exist first.
-            this.lorrivia       = new phoenix();
+            this.client         = new phoenix();
             
             this.userId    = userId;
             this.apiKey    = apiKey;
@@ -49,15 +49,15 @@ namespace com.evroto
         /// <summary>
         /// Set user id
         /// </summary>
-        public string userId { get { return lorrivia.userId; }     set { lorrivia.userId = value; } }
+        public string userId { get { return client.userId; }     set { client.userId = value; } }
         /// <summary>
         /// Set API key
         /// </summary>
-        public string apiKey { get { return lorrivia.apiKey; }     set { lorrivia.apiKey = value; } }
+        public string apiKey { get { return client.apiKey; }     set { client.apiKey = value; } }
         /// <summary>
         /// Set server uri
         /// </summary>
-        public string serverUrl { get { return lorrivia.server.ToString(); } set { lorrivia.server = new Uri(value); } }
+        public string serverUrl { get { return client.server.ToString(); } set { client.server = new Uri(value); } }
         
         /// <summary>
         /// Configure a default proxy
@@ -75,8 +75,8 @@ namespace com.evroto
         }
         public IWebProxy proxy    
         { 
-            get { return lorrivia.proxy; } 
-            set { lorrivia.proxy = value; } 
+            get { return client.proxy; } 
+            set { client.proxy = value; } 
         }
         /// <summary>
         /// Send a single command.
@@ -96,7 +96,7 @@ namespace com.evroto
         {
             // This always gets a string back, because sendRaw turns transport failures into text.
             // If that text is not valid JSON, the parse below fails.
-            string r = lorrivia.sendRaw(req.getRawJSON(), @"application/json");
+            string r = client.sendRaw(req.getRawJSON(), @"application/json");
             PhoenixResponse rsp = new PhoenixResponse();
 
             try
