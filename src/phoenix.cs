@@ -178,17 +178,14 @@ namespace com.evroto
             // The key is the upper-cased API key, so keys that differ only in letter case give the
             // same signature.
             byte[]  key = Encoding.UTF8.GetBytes(apikey.ToUpper());
-            string  t;
 
-            using (var hmacsha1 = new HMACSHA256(key))
+            using (var hmacsha256 = new HMACSHA256(key))
             {
                 // The message is trimmed again here, so outer whitespace never affects the hash.
                 // HMAC-SHA256 gives 32 bytes, and Base64 turns them into 44 characters.
-                byte[] hash = hmacsha1.ComputeHash(Encoding.UTF8.GetBytes(message.Trim()));
-                t = Convert.ToBase64String(hash);
+                byte[] hash = hmacsha256.ComputeHash(Encoding.UTF8.GetBytes(message.Trim()));
+                return Convert.ToBase64String(hash);
             }
-
-            return t;
         }
         #endregion
     }
