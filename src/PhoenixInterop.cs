@@ -33,7 +33,7 @@ namespace com.evroto
         /// Create a new API instance using default parameters.
         /// This will use the public test account.
         /// </summary>
-        public Phoenix() : this(phoenix.publicUserId, phoenix.publicAPIKey, (IWebProxy)null)
+        public Phoenix() : this(phoenix.publicUserId, phoenix.publicAPIKey, null)
         {            
         }
         /// <summary>
