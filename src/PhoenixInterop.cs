@@ -258,7 +258,7 @@ namespace com.evroto
         public Dictionary<string,string> response { get; set; }
     }
     /// <summary>
-    /// Phoenix -> Connetion interface definition
+    /// Phoenix -> Connection interface definition
     /// </summary>
     [Guid("4c8fe6e5-d440-4493-b62a-7d0f9513cea9")]    
     public interface PhoenixInterface
